@@ -603,7 +603,7 @@ internal class SshDeploy
                     return false;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not SshDeployException)
             {
                 var e = name + " command execution failed: " + command;
                 if (throwOnError)
