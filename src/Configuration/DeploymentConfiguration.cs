@@ -1,3 +1,6 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+
 namespace DotnetSshDeploy.Configuration;
 
 /// <summary>
@@ -8,5 +11,11 @@ internal class DeploymentConfiguration
     /// <summary>
     /// The deployment profiles by name.
     /// </summary>
-    public Dictionary<string, DeploymentProfile> Profiles { get; set; } = [];
+    public ProfileDictionary Profiles { get; set; } = [];
+
+    /// <summary>
+    /// Profiles by name; the names are written as they are, whatever the serializer does to property names.
+    /// </summary>
+    [JsonDictionary(NamingStrategyType = typeof(DefaultNamingStrategy))]
+    public class ProfileDictionary : Dictionary<string, DeploymentProfile>;
 }
