@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using Newtonsoft.Json;
-using Renci.SshNet;
-using Renci.SshNet.Sftp;
-
 namespace DotnetSshDeploy
 {
     class Program

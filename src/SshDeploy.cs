@@ -5,11 +5,8 @@ using DotnetSshDeploy.Configuration;
 using DotnetSshDeploy.Exceptions;
 using DotnetSshDeploy.Helpers;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
 using Renci.SshNet;
-using Renci.SshNet.Sftp;
-using Renci.SshNet.Common;
 
 namespace DotnetSshDeploy;
 
