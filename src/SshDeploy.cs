@@ -511,8 +511,8 @@ internal class SshDeploy
 
     private void Connect(BaseClient client)
     {
-        var _connectionAttempts = 10;
-        while (_connectionAttempts-- > 0)
+        var connectionAttempts = 10;
+        while (connectionAttempts-- > 0)
         {
             try
             {
