@@ -1090,18 +1090,18 @@ internal class SshDeploy
         var tempPath = _activeProfile!.RemotePath + "/" + _tempUploadDir;
 
         // Construct the command to move the files
-        var ssCommand = $"cp -prvT {QuoteShellArgument(tempPath)} {QuoteShellArgument(_activeProfile.RemotePath)}";
+        var command = $"cp -prvT {QuoteShellArgument(tempPath)} {QuoteShellArgument(_activeProfile.RemotePath)}";
 
         // Run the command using SSH
-        if (!RunSshCommands(client, "copy", [ssCommand], false, false))
+        if (!RunSshCommands(client, "copy", [command], false, false))
         {
             throw new SshDeployException($"Failed to copy uploaded files from {_activeProfile!.RemotePath}/{_tempUploadDir} to {_activeProfile.RemotePath}");
         }
 
-        ssCommand = $"rm -r {QuoteShellArgument(tempPath)}";
+        command = $"rm -r {QuoteShellArgument(tempPath)}";
 
         // Run the command using SSH
-        if (!RunSshCommands(client, "delete", [ssCommand], false, false))
+        if (!RunSshCommands(client, "delete", [command], false, false))
         {
             throw new SshDeployException("Failed to delete temporary upload directory: " + _activeProfile.RemotePath + "/" + _tempUploadDir);
         }
