@@ -1158,9 +1158,8 @@ internal class SshDeploy
                 {
                     // Start writing progress when 2% of the total size is uploaded to
                     // avoid flickering progress display with small files
-                    var now = DateTime.UtcNow;
                     var percent = (double)_uploadCurrentSize * 100 / _uploadTotalSize;
-                    var elapsed = TimeSpan.FromSeconds((now - _uploadStartTime).TotalSeconds).ToString(@"hh\:mm\:ss");
+                    var elapsed = (DateTime.UtcNow - _uploadStartTime).ToString(@"hh\:mm\:ss");
                     _console.WriteProgress($"{elapsed} - {FormatSize(_uploadCurrentSize)}/{FormatSize(_uploadTotalSize)} - {percent:N0}%");
                 }
             }
