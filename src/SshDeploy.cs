@@ -776,8 +776,7 @@ internal class SshDeploy
                 subdirFilesCount = _remoteOnlyFiles.Count(f => f.Name.Length > file.Name.Length && f.Name.StartsWith(file.Name));
             }
 
-            var result = HandleRemoteOnlyFile(file, subdirFilesCount);
-            if (!result)
+            if (!HandleRemoteOnlyFile(file, subdirFilesCount))
             {
                 return false;
             }
